@@ -23,6 +23,7 @@ namespace SOLNOTEC.Devices {
     public const string Start = "clean/plan/start";
     public const string SetFan = "clean/set_fan_level";
     public const string SetHumidity = "clean/set_mop_humidity";
+    public const string SetCleanMode = "clean/set_clean_mode";
     public const string GetMap = "map/get_map";
     public const string Subscribe = "common/active_robot_publish";
     public const string Heartbeat = "status/app_status_heartbeat";

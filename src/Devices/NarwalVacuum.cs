@@ -23,6 +23,11 @@ namespace SOLNOTEC.Devices
         public const string cWashMop = "washmop";
         public const string cEmptyBin = "emptybin";
         public const string cOtherError = "Other Error";
+        // The topics the platform asks and matches: the map, the base status (broadcast, and
+        // asked with the answer in field 2) and the working status.
+        public const string cTAll = NarwalTopics.GetMap;
+        public const string cTHome = NarwalTopics.BaseStatus;
+        public const string cTWork = NarwalTopics.WorkingStatus;
 
         // ---------------------------------------------------------------
         // Identity / caches (guarded by `gate`)
@@ -521,7 +526,7 @@ namespace SOLNOTEC.Devices
 
             if (wasPaused)
             {
-                command(NarwalTopics.resume);
+                command(NarwalTopics.Resume);
                 return;
             }
 
@@ -531,9 +536,9 @@ namespace SOLNOTEC.Devices
             // mapped room, and only when the map has rooms.
             if (!known && mode == 2)
             {
-                r = send(NarwalTopics.setRoom, NarwalTopics.wholeHome, 10);
+                r = send(NarwalTopics.Start, NarwalTopics.wholeHome, 10);
                 if (NarwalRobot.result(r) == 2 && rooms.Count > 0)
-                    r = send(NarwalTopics.setRoom, startPayload(rooms, mode, level, clean), 10);
+                    r = send(NarwalTopics.Start, startPayload(rooms, mode, level, clean), 10);
             }
             else
             {
@@ -547,13 +552,13 @@ namespace SOLNOTEC.Devices
                     onConsole?.Invoke(string.Format("{0} {1} no room map for this robot or room", Name, fanSpeeds[mode]));
                     return;
                 }
-                r = send(NarwalTopics.setRoom, startPayload(index, mode, level, clean), 10);
+                r = send(NarwalTopics.Start, startPayload(index, mode, level, clean), 10);
                 // Result 2 means the robot rejected the newer layout, so the same rooms are sent
                 // again in the legacy layout.
                 if (NarwalRobot.result(r) == 2)
-                    r = send(NarwalTopics.setRoom, startPayloadLegacy(index, mode, level, clean), 10);
+                    r = send(NarwalTopics.Start, startPayloadLegacy(index, mode, level, clean), 10);
             }
-            followUp(NarwalTopics.setRoom, r);
+            followUp(NarwalTopics.Start, r);
         }
 
         /// <summary>
@@ -615,12 +620,12 @@ namespace SOLNOTEC.Devices
             onConsole?.Invoke(string.Format("{0} setCommand {1}", Name, id));
             switch (id)
             {
-                case cPause: command(NarwalTopics.pauseMission); break;
-                case cResume: command(NarwalTopics.resume); break;
-                case cDock: command(NarwalTopics.dock); break;
-                case cLocate: command(NarwalTopics.locate); break;
-                case cWashMop: command(NarwalTopics.washMop); break;
-                case cEmptyBin: command(NarwalTopics.emptyBin); break;
+                case cPause: command(NarwalTopics.Pause); break;
+                case cResume: command(NarwalTopics.Resume); break;
+                case cDock: command(NarwalTopics.Recall); break;
+                case cLocate: command(NarwalTopics.Yell); break;
+                case cWashMop: command(NarwalTopics.WashMop); break;
+                case cEmptyBin: command(NarwalTopics.EmptyBin); break;
             }
         }
         public override void setMode(string id, string choice)
@@ -673,6 +678,23 @@ namespace SOLNOTEC.Devices
             background(() => runCommand(topic));
         }
 
+        private void runCommand(string topic)
+        {
+            followUp(topic, send(topic, null, 10));
+        }
+
+        // The robot numbers water levels from 1, as the start request does, and clean modes from
+        // 0, as base status field 29 reports them.
+        private void pushWater(int index)
+        {
+            followUp(NarwalTopics.SetHumidity, send(NarwalTopics.SetHumidity, new SOLNOTECProtoWriter().number(1, (ulong)(index + 1)).toArray(), 10));
+        }
+
+        private void pushCleanMode(int index)
+        {
+            followUp(NarwalTopics.SetCleanMode, send(NarwalTopics.SetCleanMode, new SOLNOTECProtoWriter().number(1, (ulong)index).toArray(), 10));
+        }
+
         private SOLNOTECProto send(string topic, byte[] payload, int timeout)
         {
             onConsole?.Invoke(string.Format("{0} request {1}", Name, topic));
@@ -720,7 +742,7 @@ namespace SOLNOTEC.Devices
         {
             // Stop is sent with no payload and a longer 15 timeout than the 10 used for start
             // requests.
-            followUp(NarwalTopics.stop, send(NarwalTopics.stop, null, 15));
+            followUp(NarwalTopics.ForceEnd, send(NarwalTopics.ForceEnd, null, 15));
         }
     }
 }
