@@ -2,7 +2,6 @@
 // Typed lines: "alert HEXCODE" puts that alarm into its base status, "alert 0" clears it, "quit".
 using System;
 using System.Globalization;
-using System.Threading;
 using System.Threading.Tasks;
 
 namespace NarwalRobotStandIn
@@ -19,6 +18,10 @@ namespace NarwalRobotStandIn
 
 			StandInRobot robot = new StandInRobot(port, args.Length > 1 ? args[1] : null);
 			await robot.Start();
+
+			// The host takes Ctrl+C and stop signals to stop the server; the program ends with it.
+			Task shutdown = robot.WaitForShutdown();
+			_ = shutdown.ContinueWith(t => Environment.Exit(0));
 
 			string line;
 			while ((line = Console.ReadLine()) != null)
@@ -41,7 +44,7 @@ namespace NarwalRobotStandIn
 			}
 
 			// With no console left it runs until it is stopped.
-			await Task.Delay(Timeout.Infinite);
+			await shutdown;
 			return 0;
 		}
 	}

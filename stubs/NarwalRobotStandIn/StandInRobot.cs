@@ -15,6 +15,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
 using SOLNOTEC.Devices;
@@ -106,6 +107,11 @@ namespace NarwalRobotStandIn
 			await app.DisposeAsync();
 			onConsole?.Invoke("stand-in stopped");
 		}
+
+		/// <summary>
+		/// Ends when the stand-in is stopped, by Stop or by a stop signal such as Ctrl+C.
+		/// </summary>
+		public Task WaitForShutdown() => app.WaitForShutdownAsync();
 
 		/// <summary>
 		/// Puts an alarm into the base status; 0 clears it.
