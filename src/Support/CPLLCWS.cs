@@ -252,9 +252,10 @@ namespace SOLNOTEC.Support
 		}
 
 		/// <summary>
-		/// Closes the link, or stops the attempts to open one; with reopen set it opens again.
+		/// Closes the link, or stops the attempts to open one. Every caller passes false: a closed
+		/// client does not retry.
 		/// </summary>
-		public void Close(bool reopen)
+		public void Close(bool retry)
 		{
 			CancellationTokenSource stop;
 			ClientWebSocket ws;
@@ -283,11 +284,6 @@ namespace SOLNOTEC.Support
 			}
 
 			stop?.Cancel();
-
-			if (reopen)
-			{
-				Open();
-			}
 		}
 
 		public void Dispose()

@@ -3,14 +3,11 @@ using System.Collections.Generic;
 namespace SOLNOTEC.SDK.Extension
 {
     /// <summary>
-    /// A list of buttons for one item: "item 1" to "item number", numbered from a first id.
+    /// A list of buttons for one item: "item 1" to "item number". The owner, the cover type and
+    /// the first id are for the host's drawing of the list, which is not part of this library.
     /// </summary>
     public class CPLLCSDKExtensionUIButtonList
     {
-        protected readonly ICPLLCOwner _owner;
-        protected readonly string _coverType;
-        protected readonly int _firstId;
-
         /// <summary>
         /// The labels of the buttons, in order.
         /// </summary>
@@ -18,9 +15,6 @@ namespace SOLNOTEC.SDK.Extension
 
         public CPLLCSDKExtensionUIButtonList(ICPLLCOwner owner, string coverType, int firstId, string item, int number)
         {
-            this._owner = owner;
-            this._coverType = coverType;
-            this._firstId = firstId;
             for (int i = 1; i <= number; i++)
                 this._buttons.Add(item + " " + i);
         }
