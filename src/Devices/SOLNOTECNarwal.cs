@@ -104,7 +104,7 @@ namespace SOLNOTEC.Devices
 				{
 					// The robots dropped are gathered and taken out under the lock, but disposed
 					// outside it, so their callbacks cannot block on xLock.
-					List<string> gone = robots.Keys.Where(a => !addrs.Contains(a)).ToList();
+					List<string> gone = robots.Keys.Where(a => !addrs.Contains(a, StringComparer.OrdinalIgnoreCase)).ToList();
 					removed = gone.Select(rbtGet).ToList();
 
 					foreach (string a in gone)
