@@ -262,7 +262,7 @@ namespace SOLNOTEC.Devices
             string text;
             if (alertText.TryGetValue(code, out text))
                 return text;
-            return string.Format("Other Error ({0})", code);
+            return description.Length > 0 ? description : string.Format("Other Error ({0})", code);
         }
 
         public bool applyWorking(SOLNOTECProto m)

@@ -119,7 +119,7 @@ namespace SOLNOTEC.Tests
 			v.applyBase(alarm(0x2020011));
 			v.applyBase(alarm(0x1234567));
 			Assert.Equal("Other Error", v.lastAlert);
-			Assert.Equal("Other Error (19088743)", v.statusText);
+			Assert.Equal("robot text", v.statusText);
 			v.applyBase(new SOLNOTECProto(new SOLNOTECProtoWriter().message(1, new SOLNOTECProtoWriter().number(1, 0x1010032)).toArray()));
 			Assert.Equal(new[] { "Dust Bag Full, Please Empty", "Dust Bag Full, Please Empty", "Other Error", "Blade Motor Error" }, raised);
 		}
