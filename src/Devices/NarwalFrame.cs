@@ -69,8 +69,7 @@ namespace SOLNOTEC.Devices
 			get
 			{
 				string[] s = topic.Split(new char[]{ '/' });
-				// This needs four parts, while productKey needs only three.
-				if (s.Length < 4)
+				if (s.Length < 3)
 				{
 					return string.Empty;
 				}

@@ -93,7 +93,7 @@ namespace SOLNOTEC.Tests
 			NarwalFrame shortTopic = NarwalFrame.parse(NarwalFrame.build("a/b/c", null));
 			Assert.Equal("a/b/c", shortTopic.shortTopic);
 			Assert.Equal("b", shortTopic.productKey);
-			Assert.Equal("", shortTopic.deviceId);
+			Assert.Equal("c", shortTopic.deviceId);
 		}
 
 		[Fact]
