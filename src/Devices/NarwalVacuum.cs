@@ -23,11 +23,6 @@ namespace SOLNOTEC.Devices
         public const string cWashMop = "washmop";
         public const string cEmptyBin = "emptybin";
         public const string cOtherError = "Other Error";
-        // The topics the platform asks and matches: the map, the base status (broadcast, and
-        // asked with the answer in field 2) and the working status.
-        public const string cTAll = NarwalTopics.GetMap;
-        public const string cTHome = NarwalTopics.BaseStatus;
-        public const string cTWork = NarwalTopics.WorkingStatus;
 
         // ---------------------------------------------------------------
         // Identity / caches (guarded by `gate`)

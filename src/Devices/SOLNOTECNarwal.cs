@@ -322,7 +322,7 @@ namespace SOLNOTEC.Devices
 			{
 				// Waits up to 15 seconds for the rooms. A null answer is only logged, and the
 				// vacuum is still added.
-				SOLNOTECProto pr = r.request(NarwalVacuum.cTAll, null, 15);
+				SOLNOTECProto pr = r.request(NarwalTopics.GetMap, null, 15);
 
 				if (pr != null)
 				{
@@ -385,13 +385,13 @@ namespace SOLNOTEC.Devices
 
 			bool changed;
 
-			// Only home and working topics change the vacuum; any other topic is dropped without
-			// an update.
-			if (topic == NarwalVacuum.cTHome)
+			// Only the base and working status topics change the vacuum; any other topic is dropped
+			// without an update.
+			if (topic == NarwalTopics.BaseStatus)
 			{
 				changed = v.applyBase(payload, true);
 			}
-			else if (topic == NarwalVacuum.cTWork)
+			else if (topic == NarwalTopics.WorkingStatus)
 			{
 				changed = v.applyWorking(payload);
 			}
@@ -415,7 +415,7 @@ namespace SOLNOTEC.Devices
 				return false;
 			}
 
-			SOLNOTECProto pr = r.request(NarwalVacuum.cTHome, null, 5);
+			SOLNOTECProto pr = r.request(NarwalTopics.BaseStatus, null, 5);
 			if (pr == null)
 			{
 				return false;
