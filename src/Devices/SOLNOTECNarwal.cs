@@ -15,7 +15,8 @@ namespace SOLNOTEC.Devices
 	public class SOLNOTECNarwal : SOLNOTECBaseActions
 	{
 		/// <summary>
-		/// Guards robots, byAddress, added and Devices; robot callbacks arrive on other threads.
+		/// Guards robots, byAddress, unreported and Devices; robot callbacks arrive on other
+		/// threads.
 		/// </summary>
 		private readonly object xLock							= new object();
 		/// <summary>
@@ -32,7 +33,7 @@ namespace SOLNOTEC.Devices
 		/// Ids of vacuums not yet reported through onAdd. While an id is here, onUpdate is held
 		/// back for it.
 		/// </summary>
-		private readonly HashSet<string> added					= new HashSet<string>();
+		private readonly HashSet<string> unreported				= new HashSet<string>();
 
 		private SOLNOTECPolling polling;
 		private SOLNOTECTimer roomsTimer;
@@ -105,7 +106,7 @@ namespace SOLNOTEC.Devices
 					// The robots dropped are gathered and taken out under the lock, but disposed
 					// outside it, so their callbacks cannot block on xLock.
 					List<string> gone = robots.Keys.Where(a => !addrs.Contains(a, StringComparer.OrdinalIgnoreCase)).ToList();
-					removed = gone.Select(rbtGet).ToList();
+					removed = gone.Select(robotAt).ToList();
 
 					foreach (string a in gone)
 					{
@@ -130,7 +131,7 @@ namespace SOLNOTEC.Devices
 					{
 						v.setOnline(false);
 
-						if (!addedIf(v))
+						if (!isUnreported(v))
 						{
 							onUpdate?.Invoke(v);
 						}
@@ -212,9 +213,9 @@ namespace SOLNOTEC.Devices
 					}
 
 					roomsTimer?.Dispose();
-					// One-shot after 30 seconds: it reports every vacuum still held in added,
+					// One-shot after 30 seconds: it reports every vacuum still held in unreported,
 					// whether or not its rooms ever came back.
-					roomsTimer = new SOLNOTECTimer(roomsAll, 30, false, false);
+					roomsTimer = new SOLNOTECTimer(roomsTimedOut, 30, false, false);
 
 					polling?.Dispose();
 					polling = new SOLNOTECPolling();
@@ -251,7 +252,7 @@ namespace SOLNOTEC.Devices
 				{
 					// Robots with no byAddress entry have not reported ready.
 					pending = robots
-							   .Where(rbTosleeping)
+							   .Where(isWaiting)
 							   .Select(kv => kv.Value.address)
 							   .ToList();
 				}
@@ -306,7 +307,7 @@ namespace SOLNOTEC.Devices
 					v.onAlert		= vAlert;
 
 					Devices[r.deviceId] = v;
-					added.Add(r.deviceId);
+					unreported.Add(r.deviceId);
 				}
 
 				v.firmware	= r.firmware;
@@ -333,18 +334,18 @@ namespace SOLNOTEC.Devices
 					onConsole?.Invoke("Narwal " + v.Name + ", the app has not been opened");
 				}
 
-				timedOut(r, v);
+				refresh(r, v);
 			}
 			catch (Exception ex)
 			{
 				onException?.Invoke("nrReady", ex);
 			}
 
-			// Reports onAdd once. After that, added no longer holds the id, so the onUpdate just
-			// below fires as well.
-			vAdded(v);
+			// Reports onAdd once. After that, unreported no longer holds the id, so the onUpdate
+			// just below fires as well.
+			reportAdd(v);
 
-			if (!addedIf(v))
+			if (!isUnreported(v))
 			{
 				onUpdate?.Invoke(v);
 			}
@@ -366,7 +367,7 @@ namespace SOLNOTEC.Devices
 
 			v.setOnline(false);
 
-			if (!addedIf(v))
+			if (!isUnreported(v))
 			{
 				onUpdate?.Invoke(v);
 			}
@@ -400,15 +401,15 @@ namespace SOLNOTEC.Devices
 				return;
 			}
 
-			if (changed && !addedIf(v))
+			if (changed && !isUnreported(v))
 			{
 				onUpdate?.Invoke(v);
 			}
 		}
 
-		private bool timedOut(NarwalRobot r, NarwalVacuum v)
+		private bool refresh(NarwalRobot r, NarwalVacuum v)
 		{
-			onConsole?.Invoke("timedOut: " + v.Name);
+			onConsole?.Invoke("refresh: " + v.Name);
 
 			if (stopping)
 			{
@@ -423,7 +424,7 @@ namespace SOLNOTEC.Devices
 
 			// The base state is read from field 2 of the answer; the awake flag is passed on with
 			// it.
-			if (v.applyBase(pr.message(2), r.isAwake) && !addedIf(v))
+			if (v.applyBase(pr.message(2), r.isAwake) && !isUnreported(v))
 			{
 				onUpdate?.Invoke(v);
 			}
@@ -444,7 +445,7 @@ namespace SOLNOTEC.Devices
 			timer = new SOLNOTECTimer(() =>
 			{
 				timer.Dispose();
-				timedOut(r, v);
+				refresh(r, v);
 			}, 3, false, false);
 		}
 
@@ -473,7 +474,7 @@ namespace SOLNOTEC.Devices
 				live = true;
 				// An awake robot counts as answering without a request; only sleeping robots are
 				// asked.
-				any |= r.isAwake || timedOut(r, v);
+				any |= r.isAwake || refresh(r, v);
 			}
 
 			// Failed is reported only when some robot is online and none answered. With no robots
@@ -488,13 +489,13 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		private void vAdded(NarwalVacuum v)
+		private void reportAdd(NarwalVacuum v)
 		{
 			lock (xLock)
 			{
 				// Remove returns true only the first time, so onAdd fires at most once for each
 				// vacuum, whether from nrReady or the rooms timer.
-				if (stopping || !added.Remove(v.ID))
+				if (stopping || !unreported.Remove(v.ID))
 				{
 					return;
 				}
@@ -504,11 +505,11 @@ namespace SOLNOTEC.Devices
 			onAdd?.Invoke(v);
 		}
 
-		private bool addedIf(NarwalVacuum v)
+		private bool isUnreported(NarwalVacuum v)
 		{
 			lock (xLock)
 			{
-				return added.Contains(v.ID);
+				return unreported.Contains(v.ID);
 			}
 		}
 
@@ -522,7 +523,7 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		private List<NarwalVacuum> dvcGet()
+		private List<NarwalVacuum> vacuumList()
 		{
 			lock (xLock)
 			{
@@ -561,20 +562,20 @@ namespace SOLNOTEC.Devices
 		/// Throws when the address is missing; it is called only with keys just read from robots
 		/// under the lock.
 		/// </summary>
-		private NarwalRobot rbtGet(string addr)
+		private NarwalRobot robotAt(string addr)
 		{
 			return robots[addr];
 		}
 
-		private void roomsAll()
+		private void roomsTimedOut()
 		{
-			foreach (NarwalVacuum v in dvcGet())
+			foreach (NarwalVacuum v in vacuumList())
 			{
-				vAdded(v);
+				reportAdd(v);
 			}
 		}
 
-		private bool rbTosleeping(KeyValuePair<string, NarwalRobot> kv)
+		private bool isWaiting(KeyValuePair<string, NarwalRobot> kv)
 		{
 			return !byAddress.ContainsKey(kv.Value.address);
 		}
