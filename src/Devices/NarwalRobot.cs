@@ -42,7 +42,7 @@ namespace SOLNOTEC.Devices {
       private set { this.portValue = value; }
     }
     public string address { // the host, with the port when it is not 9002
-      get { return this.port == 9002 ? this.host : this.host + ":" + this.port; }
+      get { return this.port == NarwalTopics.cPort ? this.host : this.host + ":" + this.port; }
     }
     public string productKey {
       get { return this.productKeyValue; }
@@ -264,7 +264,7 @@ namespace SOLNOTEC.Devices {
     }
     private void sendIntroduction(CPLLCWS ws) { // the five sends of an introduction, with a short break between each
       this.onConsole?.Invoke("NarwalRobot sendIntroduction " + this.address);
-      foreach (Tuple<string, byte[]> step in new[] { Tuple.Create("common/active_app_mode_change", new SOLNOTECProtoWriter().number(1, 1ul).toArray()), Tuple.Create("common/active_robot_publish", NarwalTopics.subscription()), Tuple.Create("common/active_robot_publish", new SOLNOTECProtoWriter().number(1, 600ul).toArray()), Tuple.Create("status/app_status_heartbeat", new SOLNOTECProtoWriter().number(1, 1ul).toArray()), Tuple.Create("common/notify_app_event", new byte[0]) }) {
+      foreach (Tuple<string, byte[]> step in new[] { Tuple.Create("common/active_app_mode_change", new SOLNOTECProtoWriter().number(1, 1ul).toArray()), Tuple.Create(NarwalTopics.Subscribe, NarwalTopics.subscription()), Tuple.Create(NarwalTopics.Subscribe, new SOLNOTECProtoWriter().number(1, (ulong)NarwalTopics.cSubscribeSeconds).toArray()), Tuple.Create(NarwalTopics.Heartbeat, new SOLNOTECProtoWriter().number(1, 1ul).toArray()), Tuple.Create(NarwalTopics.AppEvent, new byte[0]) }) {
         // The link can drop or the object go away during the pauses, so each step checks again
         // before sending.
         if (this.disposed || !ws.Connected) return; // whatever triggered this may have been superseded by the time we get here
@@ -297,12 +297,12 @@ namespace SOLNOTEC.Devices {
         // A quiet robot is woken with a full introduction instead of a plain heartbeat.
         if (!heard) { this.sendIntroduction(ws); return; }
         if (renew) {
-          this.send(ws, this.topic("common/active_robot_publish"), NarwalTopics.subscription());
+          this.send(ws, this.topic(NarwalTopics.Subscribe), NarwalTopics.subscription());
           lock (this.stateLock) {
             this.lastSubscribed = DateTime.UtcNow;
           }
         }
-        this.send(ws, this.topic("status/app_status_heartbeat"), new SOLNOTECProtoWriter().number(1, 1ul).toArray());
+        this.send(ws, this.topic(NarwalTopics.Heartbeat), new SOLNOTECProtoWriter().number(1, 1ul).toArray());
       } catch (Exception ex) { this.onException?.Invoke("NarwalRobot keepAlive", ex); }
     }
     public SOLNOTECProto request(string shortTopic, byte[] payload = null, int timeoutSeconds = 5) { // one conversation at a time

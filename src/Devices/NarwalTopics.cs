@@ -41,7 +41,7 @@ namespace SOLNOTEC.Devices {
     public const int cConflict = 3;
     public const int cNotReady = 4;
     // The topics the robot broadcasts once subscribed.
-    public static readonly string[] broadcasts = { "common/event_ota_state", "status/robot_base_status", "status/working_status", "common/event_app_security_authentication" };
+    public static readonly string[] broadcasts = { "common/event_ota_state", BaseStatus, WorkingStatus, "common/event_app_security_authentication" };
     /// <summary>
     /// A fixed payload, kept byte for byte as the device expects it.
     /// </summary>
@@ -69,12 +69,12 @@ namespace SOLNOTEC.Devices {
       return "";
     }
     /// <summary>
-    /// Field 1 repeats once per broadcast topic, each a message of the topic name and 600 seconds,
-    /// matching cSubscribeSeconds.
+    /// Field 1 repeats once per broadcast topic, each a message of the topic name and
+    /// cSubscribeSeconds.
     /// </summary>
     public static byte[] subscription() { // every broadcast topic, for ten minutes each
       SOLNOTECProtoWriter b = new SOLNOTECProtoWriter();
-      foreach (string name in broadcasts) b.message(1, new SOLNOTECProtoWriter().text(1, name).number(2, 600ul));
+      foreach (string name in broadcasts) b.message(1, new SOLNOTECProtoWriter().text(1, name).number(2, (ulong)cSubscribeSeconds));
       return b.toArray();
     }
   }

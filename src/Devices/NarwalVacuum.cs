@@ -532,7 +532,7 @@ namespace SOLNOTEC.Devices
             if (!known && mode == 2)
             {
                 r = send(NarwalTopics.Start, NarwalTopics.wholeHome, 10);
-                if (NarwalRobot.result(r) == 2 && rooms.Count > 0)
+                if (NarwalRobot.result(r) == NarwalTopics.cNotApplicable && rooms.Count > 0)
                     r = send(NarwalTopics.Start, startPayload(rooms, mode, level, clean), 10);
             }
             else
@@ -550,7 +550,7 @@ namespace SOLNOTEC.Devices
                 r = send(NarwalTopics.Start, startPayload(index, mode, level, clean), 10);
                 // Result 2 means the robot rejected the newer layout, so the same rooms are sent
                 // again in the legacy layout.
-                if (NarwalRobot.result(r) == 2)
+                if (NarwalRobot.result(r) == NarwalTopics.cNotApplicable)
                     r = send(NarwalTopics.Start, startPayloadLegacy(index, mode, level, clean), 10);
             }
             followUp(NarwalTopics.Start, r);
@@ -714,10 +714,10 @@ namespace SOLNOTEC.Devices
             // shown as OK with the number.
             int result = NarwalRobot.result(r);
             onConsole?.Invoke(string.Format("{0} {1}: {2}", Name, action,
-                r == null ? "no rsp" : result == 4 ? "failed"
-                : result == 3 ? "busy"
-                : result == 2 ? "invalid parameter"
-                : result == 1 ? "done"
+                r == null ? "no rsp" : result == NarwalTopics.cNotReady ? "failed"
+                : result == NarwalTopics.cConflict ? "busy"
+                : result == NarwalTopics.cNotApplicable ? "invalid parameter"
+                : result == NarwalTopics.cSuccess ? "done"
                 : string.Format("OK ({0})", result)));
             // onCommanded fires for any response, including failures, but not when no response
             // came back.
