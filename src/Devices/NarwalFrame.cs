@@ -155,7 +155,7 @@ namespace SOLNOTEC.Devices
 		public SOLNOTECProto message()
 		{
 			// Never returns null, so callers need no check.
-			return SOLNOTECProto.tryParse(payload) ?? new SOLNOTECProto((byte[])null);
+			return SOLNOTECProto.tryParse(payload) ?? new SOLNOTECProto(null);
 		}
 	}
 }

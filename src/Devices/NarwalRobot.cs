@@ -234,14 +234,12 @@ namespace SOLNOTEC.Devices {
       }
     }
     private void received(byte[] data) {
-      NarwalFrame frame;
-      frame = NarwalFrame.parse(data);
+      NarwalFrame frame = NarwalFrame.parse(data);
       if (frame == null) {
         this.onConsole?.Invoke("NarwalRobot " + this.address + " data does not de-code - " + (data?.Length ?? 0) + " bytes");
         return;
       }
-      bool isAnswer = frame.isAnswer;
-      if (isAnswer) { // an answer to one of ours
+      if (frame.isAnswer) { // an answer to one of ours
         this.onConsole?.Invoke("NarwalRobot " + this.address + " <-- " + frame.shortTopic + " " + frame.message());
         lock (this.stateLock) {
           this.answers.Add(frame);
